@@ -368,8 +368,8 @@ namespace SmoothNoiseEffect
             //smooth the noise with bilinear interpolation
             double value = 0.0;
             value += fractX       * fractY       * noise[x1, y1];
-            value += (1 - fractX) * fractY       * noise[x1, y2];
-            value += fractX       * (1 - fractY) * noise[x2, y1];
+            value += (1 - fractX) * fractY       * noise[x2, y1];
+            value += fractX       * (1 - fractY) * noise[x1, y2];
             value += (1 - fractX) * (1 - fractY) * noise[x2, y2];
 
             return value;

@@ -176,5 +176,13 @@ namespace SmoothNoiseEffect.Tests
         {
             Assert.True(NeighbourDifferences(Render("isBlur", 3))[1] < NeighbourDifferences(Render("isBlur", 0))[1]);
         }
+
+        [Fact]
+        public void TurbulenceHasNoSeamsBetweenCells()
+        {
+            Surface turbulence = Render("lbMode", SmoothNoiseEffectPlugin.lbModeOptions.lbModeOption2, "isMix", 100);
+
+            Assert.InRange(NeighbourDifferences(turbulence)[0], 0, 256 / 5 + 1);
+        }
     }
 }
