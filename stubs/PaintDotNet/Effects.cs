@@ -12,13 +12,11 @@ namespace PaintDotNet.Effects
     [Flags]
     public enum EffectFlags
     {
-        None = 0,
         Configurable = 1
     }
 
     public static class SubmenuNames
     {
-        public const string Blurs = "Blurs";
         public const string Noise = "Noise";
     }
 
@@ -147,7 +145,7 @@ namespace PaintDotNet.Effects
         private int radius;
 
         public GaussianBlurEffect()
-            : base("Gaussian Blur", null, SubmenuNames.Blurs, EffectFlags.Configurable)
+            : base("Gaussian Blur", null, null, EffectFlags.Configurable)
         {
         }
 
