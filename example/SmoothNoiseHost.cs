@@ -47,7 +47,7 @@ namespace SmoothNoiseHost
                     string text = arg.Substring(name.Length + 1);
                     try
                     {
-                        Property property = props.First(p => p.Name == name);
+                        Property property = props[name];
                         StaticListChoiceProperty choice = property as StaticListChoiceProperty;
                         property.Value = choice != null ? choice.ValueChoices.First(c => c.ToString() == text)
                             : property is BooleanProperty ? (object)bool.Parse(text) : int.Parse(text);
