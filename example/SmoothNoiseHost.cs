@@ -7,6 +7,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using PaintDotNet;
 using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
@@ -63,7 +64,10 @@ namespace SmoothNoiseHost
                 Surface src = ToSurface(input != null ? new Bitmap(input) : Blank(400, 300));
                 Surface dst = new Surface(src.Width, src.Height);
                 effect.SetRenderInfo(new PropertyBasedEffectConfigToken(props), new RenderArgs(dst), new RenderArgs(src));
-                effect.Render(new[] { new Rectangle(0, 0, src.Width, src.Height) }, 0, 1);
+                // The editor renders in bands of rows, several at once on worker threads.
+                Rectangle[] bands = Enumerable.Range(0, (src.Height + 63) / 64)
+                    .Select(i => Rectangle.FromLTRB(0, i * 64, src.Width, Math.Min(src.Height, i * 64 + 64))).ToArray();
+                Parallel.For(0, bands.Length, i => effect.Render(bands, i, 1));
                 ToBitmap(dst).Save(args[0], ImageFormat.Png);
                 Console.WriteLine("Saved " + args[0]);
             }

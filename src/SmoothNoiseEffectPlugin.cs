@@ -43,6 +43,7 @@ namespace SmoothNoiseEffect
         private bool cbColored = false;
         private bool cbNoise = false;
         private bool cbGrid = false;
+        private Surface blurSource;
 
         public enum lbModeOptions
         {
@@ -126,6 +127,7 @@ namespace SmoothNoiseEffect
         private static int noiseWidth;
         private static bool noiseS;
         private static bool init = false;
+        private static readonly object initLock = new object();
 
         protected override PropertyCollection OnCreatePropertyCollection()
         {
@@ -228,6 +230,7 @@ namespace SmoothNoiseEffect
             cbColored = newToken.GetProperty<BooleanProperty>(PropertyNames.cbColored).Value;
             cbNoise = newToken.GetProperty<BooleanProperty>(PropertyNames.cbNoise).Value;
             cbGrid = newToken.GetProperty<BooleanProperty>(PropertyNames.cbGrid).Value;
+            blurSource = isBlur > 0 ? new Surface(srcArgs.Surface.Width, srcArgs.Surface.Height) : null;
 
             base.OnSetRenderInfo(newToken, dstArgs, srcArgs);
         }
@@ -381,12 +384,13 @@ namespace SmoothNoiseEffect
             double initialSize1 = (sizex + sizey) / 2.0;
             double initialSize = initialSize1;
 
-            // Weights halve each pass until below 1. With cells 5 by 5 the weights are 5, 2.5 and
-            // 1.25, so the result is 128 * 8.75 / 5 * v = 224v. With cells 1 by 1 there is one
-            // pass, giving 128v.
+            // Each pass samples cells half as large as the one before, at half its weight, until
+            // the weight is below 1. With cells 5 by 5 the passes sample cells of 5, 2.5 and 1.25
+            // pixels with weights 5, 2.5 and 1.25, so the result stays below 128 * 8.75 / 5 = 224.
+            // With cells 1 by 1 there is one pass, giving 128v.
             while(initialSize1 >= 1.0)
             {
-                value += smoothNoise(dx / sizex, dy / sizey) * initialSize1;
+                value += smoothNoise(dx / (sizex * initialSize1 / initialSize), dy / (sizey * initialSize1 / initialSize)) * initialSize1;
                 initialSize1 /= 2.0;
             }
 
@@ -418,24 +422,29 @@ namespace SmoothNoiseEffect
             int x = 0;
             int y = 0;
 
-            // Any change to the seed, grid size or noise kind invalidates the grid. These statics
-            // hold the settings the current grid was built with, and all instances and render
-            // calls share them.
-            if (reseed != isReseed) init = false;
-            if (noiseHeight != isNoiseH) init = false;
-            if (noiseWidth != isNoiseW) init = false;
-            if (noiseS != cbNoise) init = false;
-
-            reseed = isReseed;
-            noiseHeight = isNoiseH;
-            noiseWidth = isNoiseW;
-            noiseS = cbNoise;
-
-            if (!init) 
+            // Render threads run at once, so one at a time checks the settings and rebuilds the
+            // grid while the others wait.
+            lock (initLock)
             {
-                // Clearing rnd makes Rand reseed and rebuild the grid.
-                rnd = null;
-                Rand();
+                // Any change to the seed, grid size or noise kind invalidates the grid. These statics
+                // hold the settings the current grid was built with, and all instances and render
+                // calls share them.
+                if (reseed != isReseed) init = false;
+                if (noiseHeight != isNoiseH) init = false;
+                if (noiseWidth != isNoiseW) init = false;
+                if (noiseS != cbNoise) init = false;
+
+                reseed = isReseed;
+                noiseHeight = isNoiseH;
+                noiseWidth = isNoiseW;
+                noiseS = cbNoise;
+
+                if (!init) 
+                {
+                    // Clearing rnd makes Rand reseed and rebuild the grid.
+                    rnd = null;
+                    Rand();
+                }
             }
 
             byte i = 0;
@@ -449,6 +458,17 @@ namespace SmoothNoiseEffect
             ColorBgra primColor = EnvironmentParameters.PrimaryColor;
 
             bool drawline = false;
+
+            Surface blurDst = dst;
+            Rectangle blurRect = rect;
+            if (isBlur > 0)
+            {
+                // The noise goes to blurSource over the rect widened by the blur radius, so the blur
+                // reads finished, unblurred noise on every side, also across the edges of rects
+                // that other threads render.
+                dst = blurSource;
+                rect = Rectangle.Intersect(Rectangle.Inflate(rect, isBlur, isBlur), new Rectangle(0, 0, src.Width, src.Height));
+            }
 
             if (cbGrid)
             {
@@ -484,10 +504,10 @@ namespace SmoothNoiseEffect
                         case 0:
                             // Integer division maps each isCellW × isCellH pixel block to one grid
                             // coordinate: with isCellW 5, pixel x 12 gives 2.
-                            i = (byte)(256 * smoothNoise(pynthon / isCellW, python / isCellH));
+                            i = ((int)(256 * smoothNoise(pynthon / isCellW, python / isCellH))).ClampToByte();
                             break;
                         case 1:
-                            i = (byte)turbulence(pynthon, python, isCellW, isCellH);
+                            i = ((int)turbulence(pynthon, python, isCellW, isCellH)).ClampToByte();
                             break;
                     }
 
@@ -522,10 +542,10 @@ namespace SmoothNoiseEffect
                 PropertyCollection propsG = gbe.CreatePropertyCollection();
                 PropertyBasedEffectConfigToken parametersG = new PropertyBasedEffectConfigToken(propsG);
                 parametersG.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, isBlur);
-                // Runs the built-in Gaussian blur with radius isBlur, using dst as both input and
-                // output, over this rect only.
-                gbe.SetRenderInfo(parametersG, new RenderArgs(dst), new RenderArgs(dst));
-                gbe.Render(new Rectangle[] { rect }, 0, 1);
+                // Runs the built-in Gaussian blur with radius isBlur, from the noise in blurSource
+                // into blurDst, over the given rect only.
+                gbe.SetRenderInfo(parametersG, new RenderArgs(blurDst), new RenderArgs(dst));
+                gbe.Render(new Rectangle[] { blurRect }, 0, 1);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using PaintDotNet;
 using PaintDotNet.Effects;
 using PaintDotNet.IndirectUI;
@@ -33,6 +34,14 @@ namespace SmoothNoiseEffect.Tests
 
         private static Surface Render(ColorBgra primaryColor, params object[] nameValues)
         {
+            return RenderInBands(primaryColor, Size, nameValues);
+        }
+
+        /// <summary>
+        /// Renders in bands of the given rows, several at once on worker threads, as the editor does.
+        /// </summary>
+        private static Surface RenderInBands(ColorBgra primaryColor, int rows, params object[] nameValues)
+        {
             SmoothNoiseEffectPlugin effect = new SmoothNoiseEffectPlugin();
             effect.EnvironmentParameters.PrimaryColor = primaryColor;
             PropertyBasedEffectConfigToken token = new PropertyBasedEffectConfigToken(effect.CreatePropertyCollection());
@@ -42,7 +51,8 @@ namespace SmoothNoiseEffect.Tests
             }
             Surface dst = new Surface(Size, Size);
             effect.SetRenderInfo(token, new RenderArgs(dst), new RenderArgs(Source()));
-            effect.Render(new[] { new Rectangle(0, 0, Size, Size) }, 0, 1);
+            Rectangle[] bands = Enumerable.Range(0, Size / rows).Select(i => new Rectangle(0, i * rows, Size, rows)).ToArray();
+            Parallel.For(0, bands.Length, i => effect.Render(bands, i, 1));
             return dst;
         }
 
@@ -130,10 +140,12 @@ namespace SmoothNoiseEffect.Tests
         [Fact]
         public void SameSeedRepeatsTheImageAndAnotherSeedChangesIt()
         {
-            Surface first = Render("isReseed", 7);
+            Surface first = Render("isReseed", 7, "isNoiseW", 1000, "isNoiseH", 1000);
 
-            Assert.True(Same(first, Render("isReseed", 7)));
-            Assert.False(Same(first, Render("isReseed", 8)));
+            Assert.True(Same(first, Render("isReseed", 7, "isNoiseW", 1000, "isNoiseH", 1000)));
+            Assert.False(Same(first, Render("isReseed", 8, "isNoiseW", 1000, "isNoiseH", 1000)));
+            // Seed 7's large grid is built again while rows render on several threads at once.
+            Assert.True(Same(first, RenderInBands(ColorBgra.FromBgr(0, 0, 0), 1, "isReseed", 7, "isNoiseW", 1000, "isNoiseH", 1000)));
         }
 
         [Fact]
@@ -152,9 +164,11 @@ namespace SmoothNoiseEffect.Tests
         }
 
         [Fact]
-        public void TvNoiseChangesTheImage()
+        public void TvNoiseChangesTheImageWithoutWrappingRound()
         {
             Assert.False(Same(Render("cbNoise", false), Render("cbNoise", true)));
+            // TV noise goes below zero; it turns black there rather than wrapping round to white.
+            Assert.InRange(NeighbourDifferences(Render("cbNoise", true, "isMix", 100, "lbMode", SmoothNoiseEffectPlugin.lbModeOptions.lbModeOption2))[0], 0, 3 * 128 / 5 + 1);
         }
 
         [Fact]
@@ -175,14 +189,20 @@ namespace SmoothNoiseEffect.Tests
         public void BlurLowersTheDifferenceBetweenNeighbours()
         {
             Assert.True(NeighbourDifferences(Render("isBlur", 3))[1] < NeighbourDifferences(Render("isBlur", 0))[1]);
+            // Bands rendered on their own, several at once, blur as the whole image does.
+            Assert.True(Same(Render("isBlur", 3), RenderInBands(ColorBgra.FromBgr(0, 0, 0), 2, "isBlur", 3)));
         }
 
         [Fact]
-        public void TurbulenceHasNoSeamsBetweenCells()
+        public void TurbulenceAddsDetailWithinCellsWithoutSeams()
         {
             Surface turbulence = Render("lbMode", SmoothNoiseEffectPlugin.lbModeOptions.lbModeOption2, "isMix", 100);
 
-            Assert.InRange(NeighbourDifferences(turbulence)[0], 0, 256 / 5 + 1);
+            // Each of the three octaves, at 5, 2.5 and 1.25 pixels a cell, moves at most 128 / 5 a pixel.
+            Assert.InRange(NeighbourDifferences(turbulence)[0], 0, 3 * 128 / 5 + 1);
+            // One octave alone would change linearly along a row within each 5-pixel cell.
+            Assert.Contains(Enumerable.Range(1, Size - 2).Where(x => x % 5 != 0),
+                x => Math.Abs(turbulence[x - 1, 7].R - 2 * turbulence[x, 7].R + turbulence[x + 1, 7].R) > 2);
         }
     }
 }
