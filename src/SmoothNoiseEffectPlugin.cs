@@ -544,7 +544,7 @@ namespace SmoothNoiseEffect
                 parametersG.SetPropertyValue(GaussianBlurEffect.PropertyNames.Radius, isBlur);
                 // Runs the built-in Gaussian blur with radius isBlur, from the noise in blurSource
                 // into blurDst, over the given rect only.
-                gbe.SetRenderInfo(parametersG, new RenderArgs(blurDst), new RenderArgs(dst));
+                gbe.SetRenderInfo(parametersG, new RenderArgs(blurDst), new RenderArgs(blurSource));
                 gbe.Render(new Rectangle[] { blurRect }, 0, 1);
             }
         }
