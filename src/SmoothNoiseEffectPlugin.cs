@@ -476,17 +476,17 @@ namespace SmoothNoiseEffect
                 if (noiseWidth > 1 && noiseHeight > 1) drawline = true;
             }
 
-            for (int python = rect.Top; python < rect.Bottom; python++)
+            for (int pixelY = rect.Top; pixelY < rect.Bottom; pixelY++)
             {
                 if (IsCancelRequested) return;
                 // Position within one full noise period of noiseHeight * isCellH pixels. Grid
                 // lines fall on period boundaries, not on each cell. With 20 rows of 5 px, lines
                 // come every 100 px.
-                y = python % (noiseHeight * isCellH);
-                for (int pynthon = rect.Left; pynthon < rect.Right; pynthon++)
+                y = pixelY % (noiseHeight * isCellH);
+                for (int pixelX = rect.Left; pixelX < rect.Right; pixelX++)
                 {
-                    x = pynthon % (noiseWidth * isCellW);
-                    ColorBgra cS = src[pynthon, python];
+                    x = pixelX % (noiseWidth * isCellW);
+                    ColorBgra cS = src[pixelX, pixelY];
 
                     if (drawline)
                     {
@@ -495,7 +495,7 @@ namespace SmoothNoiseEffect
                         if (y == 0 || x == 0)
                         {
                             cS = primColor;
-                            dst[pynthon, python] = cS;
+                            dst[pixelX, pixelY] = cS;
                             continue;
                         }
                     }
@@ -504,10 +504,10 @@ namespace SmoothNoiseEffect
                         case 0:
                             // Integer division maps each isCellW × isCellH pixel block to one grid
                             // coordinate: with isCellW 5, pixel x 12 gives 2.
-                            i = ((int)(256 * smoothNoise(pynthon / isCellW, python / isCellH))).ClampToByte();
+                            i = ((int)(256 * smoothNoise(pixelX / isCellW, pixelY / isCellH))).ClampToByte();
                             break;
                         case 1:
-                            i = ((int)turbulence(pynthon, python, isCellW, isCellH)).ClampToByte();
+                            i = ((int)turbulence(pixelX, pixelY, isCellW, isCellH)).ClampToByte();
                             break;
                     }
 
@@ -532,7 +532,7 @@ namespace SmoothNoiseEffect
                         b = (byte)(i * colorMix + (1 - colorMix) * cS.B);
                         cS.B = b;
                     }
-                    dst[pynthon, python] = cS;
+                    dst[pixelX, pixelY] = cS;
                 }
             }
 
