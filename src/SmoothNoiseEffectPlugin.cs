@@ -381,17 +381,17 @@ namespace SmoothNoiseEffect
         private double turbulence(double dx, double dy, double sizex, double sizey) 
         {
             double value = 0.0;
-            double initialSize1 = (sizex + sizey) / 2.0;
-            double initialSize = initialSize1;
+            double size = (sizex + sizey) / 2.0;
+            double initialSize = size;
 
             // Each pass samples cells half as large as the one before, at half its weight, until
             // the weight is below 1. With cells 5 by 5 the passes sample cells of 5, 2.5 and 1.25
             // pixels with weights 5, 2.5 and 1.25, so the result stays below 128 * 8.75 / 5 = 224.
             // With cells 1 by 1 there is one pass, giving 128v.
-            while(initialSize1 >= 1.0)
+            while(size >= 1.0)
             {
-                value += smoothNoise(dx / (sizex * initialSize1 / initialSize), dy / (sizey * initialSize1 / initialSize)) * initialSize1;
-                initialSize1 /= 2.0;
+                value += smoothNoise(dx / (sizex * size / initialSize), dy / (sizey * size / initialSize)) * size;
+                size /= 2.0;
             }
 
             return(128.0 * value / initialSize);
