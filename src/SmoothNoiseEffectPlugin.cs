@@ -261,8 +261,7 @@ namespace SmoothNoiseEffect
         {
 			if(cbNoise)
 			{
-				double t = 0.0;
-				double p1 = t, p2 = t, p3 = t, p4 = t, p5 = t, p6 = t, p7 = t;
+				double p1 = 0.0, p2 = 0.0, p3 = 0.0, p4 = 0.0, p5 = 0.0, p6 = 0.0, p7 = 0.0;
 									
 				for(int j = 0; j < noiseHeight; ++j) 
 				{					
@@ -334,7 +333,6 @@ namespace SmoothNoiseEffect
         /// </summary>
         private double Rand()
         {
-            double r = 0;
             if (rnd == null)
             {
                 rnd = new Random(GetSeed());
@@ -345,9 +343,7 @@ namespace SmoothNoiseEffect
 
             init = true;
 
-            r = rnd.NextDouble();
-
-            return r;
+            return rnd.NextDouble();
         }
 
         private double smoothNoise(double dx, double dy) 
@@ -399,20 +395,18 @@ namespace SmoothNoiseEffect
 
         /// <summary>
         /// Three sines a quarter and a half turn apart. The byte input is taken as radians, so the
-        /// colour cycles about every 6.28 steps. Output stays within 1..255. For example, w = 0
+        /// colour cycles about every 6.28 steps. Output stays within 1..255. For example, hue = 0
         /// gives red 128, green 255 and blue 128.
         /// </summary>
-        private ColorBgra DoubleToColorSin(double w) 
+        private ColorBgra DoubleToColorSin(double hue) 
         {
-            double hue = w;
             int max = 128;
             int amp = 127;
 
             int red, blue, green;
-            double z = hue;
-            red   = max + (int)(amp * Math.Sin(z));
-            green = max + (int)(amp * Math.Sin(HALF_PI + z));
-            blue  = max + (int)(amp * Math.Sin(FULL_PI + z));
+            red   = max + (int)(amp * Math.Sin(hue));
+            green = max + (int)(amp * Math.Sin(HALF_PI + hue));
+            blue  = max + (int)(amp * Math.Sin(FULL_PI + hue));
 
             return ColorBgra.FromBgr(blue.ClampToByte(), green.ClampToByte(), red.ClampToByte());
         }
@@ -449,12 +443,8 @@ namespace SmoothNoiseEffect
 
             byte i = 0;
 
-            byte r = 0;
-            byte g = 0;
-            byte b = 0;
-
             // Mix 0..100 becomes 0..1. At 0 the source is kept, and at 1 the noise replaces it.
-            double colorMix = (double)isMix / 100.0;
+            double colorMix = isMix / 100.0;
             ColorBgra primColor = EnvironmentParameters.PrimaryColor;
 
             bool drawline = false;
@@ -516,21 +506,15 @@ namespace SmoothNoiseEffect
                         ColorBgra c = DoubleToColorSin(i);
                         // Linear blend per channel. Alpha stays as in the source, since cS is a
                         // copy of the source pixel.
-                        r = (byte)(c.R * colorMix + (1 - colorMix) * cS.R);
-                        cS.R = r;
-                        g = (byte)(c.G * colorMix + (1 - colorMix) * cS.G);
-                        cS.G = g;
-                        b = (byte)(c.B * colorMix + (1 - colorMix) * cS.B);
-                        cS.B = b;
+                        cS.R = (byte)(c.R * colorMix + (1 - colorMix) * cS.R);
+                        cS.G = (byte)(c.G * colorMix + (1 - colorMix) * cS.G);
+                        cS.B = (byte)(c.B * colorMix + (1 - colorMix) * cS.B);
                     }
                     else 
                     {
-                        r = (byte)(i * colorMix + (1 - colorMix) * cS.R);
-                        cS.R = r;
-                        g = (byte)(i * colorMix + (1 - colorMix) * cS.G);
-                        cS.G = g;
-                        b = (byte)(i * colorMix + (1 - colorMix) * cS.B);
-                        cS.B = b;
+                        cS.R = (byte)(i * colorMix + (1 - colorMix) * cS.R);
+                        cS.G = (byte)(i * colorMix + (1 - colorMix) * cS.G);
+                        cS.B = (byte)(i * colorMix + (1 - colorMix) * cS.B);
                     }
                     dst[pixelX, pixelY] = cS;
                 }
